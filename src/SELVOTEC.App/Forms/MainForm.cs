@@ -161,7 +161,7 @@ public sealed partial class MainForm : Form
         Controls.Add(rootSplit);
 
         BuildReplaceTab();
-        BuildRestoreTabV2();
+        BuildRestoreTab();
         BuildSettingsTab();
         ConfigureContextMenus();
     }
@@ -210,19 +210,20 @@ public sealed partial class MainForm : Form
         AddLabeledRow(top, 0, "原始文件夹", _txtReplaceSource, _btnBrowseReplaceSource, "替换文件夹", _txtReplaceOutput, _btnBrowseReplaceOutput);
         _btnBrowseReplaceSource.Click += async (_, _) =>
         {
-            using var dialog = new FolderBrowserDialog { InitialDirectory = ResolveBrowseDirectory(_txtReplaceSource.Text) };
+            using var dialog = new FolderBrowserDialog { SelectedPath = ResolveBrowseDirectory(_txtReplaceSource.Text) };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 SetTextAndPersist(_txtReplaceSource, dialog.SelectedPath);
-                await ScanReplaceFilesAsync();
+                await RefreshReplaceScanAsync();
             }
         };
-        _btnBrowseReplaceOutput.Click += (_, _) =>
+        _btnBrowseReplaceOutput.Click += async (_, _) =>
         {
-            using var dialog = new FolderBrowserDialog { InitialDirectory = ResolveBrowseDirectory(_txtReplaceOutput.Text) };
+            using var dialog = new FolderBrowserDialog { SelectedPath = ResolveBrowseDirectory(_txtReplaceOutput.Text) };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 SetTextAndPersist(_txtReplaceOutput, dialog.SelectedPath);
+                await RefreshReplaceScanAsync();
             }
         };
 
@@ -230,18 +231,24 @@ public sealed partial class MainForm : Form
         {
             if (PersistPathWithoutNotification(_txtReplaceSource.Text, nameof(AppConfig.LastReplaceSourceDirectory)))
             {
-                await ScanReplaceFilesAsync();
+                await RefreshReplaceScanAsync();
             }
         };
-        _txtReplaceOutput.Leave += (_, _) => PersistPathWithoutNotification(_txtReplaceOutput.Text, nameof(AppConfig.LastReplaceOutputDirectory));
+        _txtReplaceOutput.Leave += async (_, _) =>
+        {
+            if (PersistPathWithoutNotification(_txtReplaceOutput.Text, nameof(AppConfig.LastReplaceOutputDirectory)))
+            {
+                await RefreshReplaceScanAsync();
+            }
+        };
 
         _btnSelectAllReplace.Click += (_, _) => SetSelection(_replaceItems, true);
         _btnClearReplace.Click += (_, _) => SetSelection(_replaceItems, false);
-        _btnAutoExtract.Click += async (_, _) => await AutoExtractRulesAsync();
+        _btnAutoExtract.Click += async (_, _) => await RunAutoExtractAsync();
         _btnStartReplace.Click += StartReplaceExecution_Click;
         _btnStopReplace.Click += StopReplaceOrAutoExtract_Click;
 
-        ConfigureFileGrid(_gridReplace, includeReplacementColumns: false);
+        ConfigureFileGrid(_gridReplace, isRestoreGrid: false);
         var gridPanel = new Panel
         {
             Dock = DockStyle.Fill,
@@ -307,33 +314,44 @@ public sealed partial class MainForm : Form
         top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
 
-        var browseRestoreSource = new Button { Text = "选择替换文件夹", Dock = DockStyle.Fill };
-        var browseRestoreOutput = new Button { Text = "选择恢复文件夹", Dock = DockStyle.Fill };
-        var selectAll = new Button { Text = "全选", AutoSize = true };
-        var clear = new Button { Text = "全不选", AutoSize = true };
+        _btnBrowseRestoreSource.Text = "选择替换文件夹";
+        _btnBrowseRestoreSource.Dock = DockStyle.Fill;
+        _btnBrowseRestoreOutput.Text = "选择恢复文件夹";
+        _btnBrowseRestoreOutput.Dock = DockStyle.Fill;
+        _btnSelectAllRestore.Text = "全选";
+        _btnSelectAllRestore.AutoSize = true;
+        _btnClearRestore.Text = "全不选";
+        _btnClearRestore.AutoSize = true;
         _btnStartRestore.Text = "开始恢复";
         _btnStopRestore.Text = "停止";
         _btnStopRestore.Enabled = false;
         _lblRestoreRuntime.AutoSize = true;
         _lblRestoreRuntime.Text = "当前文件 0/0 | 当前规则 - | 当前文件命中 0 | 累计命中 0";
 
-        AddLabeledRow(top, 0, "替换文件夹", _txtRestoreSource, browseRestoreSource, "恢复文件夹", _txtRestoreOutput, browseRestoreOutput);
-        browseRestoreSource.Click += async (_, _) =>
+        AddLabeledRow(top, 0, "替换文件夹", _txtRestoreSource, _btnBrowseRestoreSource, "恢复文件夹", _txtRestoreOutput, _btnBrowseRestoreOutput);
+        top.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        top.Controls.Add(new Label { Text = "差异文件格式", Anchor = AnchorStyles.Left, AutoSize = true }, 0, 1);
+        _cmbRestoreDiffInput.DropDownStyle = ComboBoxStyle.DropDownList;
+        _cmbRestoreDiffInput.Items.AddRange([".diff", ".bmp"]);
+        SetRestoreDiffInputFormat(".diff");
+        _cmbRestoreDiffInput.SelectedIndexChanged += async (_, _) => await RefreshRestoreScanAsync();
+        top.Controls.Add(_cmbRestoreDiffInput, 1, 1);
+        _btnBrowseRestoreSource.Click += async (_, _) =>
         {
-            using var dialog = new FolderBrowserDialog { InitialDirectory = ResolveBrowseDirectory(_txtRestoreSource.Text) };
+            using var dialog = new FolderBrowserDialog { SelectedPath = ResolveBrowseDirectory(_txtRestoreSource.Text) };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 SetTextAndPersist(_txtRestoreSource, dialog.SelectedPath);
-                await ScanRestoreFilesAsync();
-                await ReloadRestoreDiffPackagesAsync();
+                await RefreshRestoreScanAsync();
             }
         };
-        browseRestoreOutput.Click += (_, _) =>
+        _btnBrowseRestoreOutput.Click += async (_, _) =>
         {
-            using var dialog = new FolderBrowserDialog { InitialDirectory = ResolveBrowseDirectory(_txtRestoreOutput.Text) };
+            using var dialog = new FolderBrowserDialog { SelectedPath = ResolveBrowseDirectory(_txtRestoreOutput.Text) };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 SetTextAndPersist(_txtRestoreOutput, dialog.SelectedPath);
+                await RefreshRestoreScanAsync();
             }
         };
 
@@ -341,17 +359,23 @@ public sealed partial class MainForm : Form
         {
             if (PersistPathWithoutNotification(_txtRestoreSource.Text, nameof(AppConfig.LastRestoreSourceDirectory)))
             {
-                await ScanRestoreFilesAsync();
-                await ReloadRestoreDiffPackagesAsync();
+                await RefreshRestoreScanAsync();
             }
         };
-        _txtRestoreOutput.Leave += (_, _) => PersistPathWithoutNotification(_txtRestoreOutput.Text, nameof(AppConfig.LastRestoreOutputDirectory));
+        _txtRestoreOutput.Leave += async (_, _) =>
+        {
+            if (PersistPathWithoutNotification(_txtRestoreOutput.Text, nameof(AppConfig.LastRestoreOutputDirectory)))
+            {
+                await RefreshRestoreScanAsync();
+            }
+        };
 
-        selectAll.Click += (_, _) => SetSelection(_restoreItems, true);
-        clear.Click += (_, _) => SetSelection(_restoreItems, false);
+        _btnSelectAllRestore.Click += (_, _) => SetSelection(_restoreItems, true);
+        _btnClearRestore.Click += (_, _) => SetSelection(_restoreItems, false);
         _btnStartRestore.Click += StartRestoreExecution_Click;
+        _btnStopRestore.Click += StopRestore_Click;
 
-        ConfigureFileGrid(_gridRestore, includeReplacementColumns: true);
+        ConfigureFileGrid(_gridRestore, isRestoreGrid: true);
         var gridPanel = new Panel
         {
             Dock = DockStyle.Fill,
@@ -374,8 +398,8 @@ public sealed partial class MainForm : Form
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight
         };
-        actionsRow.Controls.Add(selectAll);
-        actionsRow.Controls.Add(clear);
+        actionsRow.Controls.Add(_btnSelectAllRestore);
+        actionsRow.Controls.Add(_btnClearRestore);
         actionsRow.Controls.Add(_btnStartRestore);
         actionsRow.Controls.Add(_btnStopRestore);
 

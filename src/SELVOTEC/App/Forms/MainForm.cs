@@ -1,7 +1,4 @@
-using SELVOTEC.App.Controls;
-using SELVOTEC.App.Localization;
 using SELVOTEC.Core.Models;
-using SELVOTEC.Core.Scripting;
 using SELVOTEC.Core.Services;
 
 namespace SELVOTEC.App.Forms;

@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Linq;
-using SELVOTEC.App.ApiContracts;
-using SELVOTEC.App.Controls;
-using SELVOTEC.App.Infrastructure;
 using SELVOTEC.App.Presentation;
-using SELVOTEC.Core.Interfaces;
 using SELVOTEC.Core.Models;
 using SELVOTEC.Core.Services;
 
@@ -388,11 +383,11 @@ public sealed partial class MainForm : Form
         foreach (var skipped in plan.SkippedItems)
         {
             skipped.Item.Status = ProcessingStatus.Skipped;
-            RefreshReplaceItemRow(skipped.Item, forceRuntimeRefresh: true);
+            RefreshReplaceItemRow(skipped.Item, forceRefresh: true);
             failedCount++;
             completedCount++;
             _replaceTotalProgress.Value = Math.Min(completedCount, _replaceTotalProgress.Maximum);
-            FlushReplaceRuntimeUi(force: true);
+            FlushReplaceRuntimeUi(forceRefresh: true);
             _logService.Warning("REPLACE_BATCH_SKIP", skipped.Message, $"源文件: {skipped.Item.SourcePath}{Environment.NewLine}冲突路径: {skipped.ConflictingPath}");
         }
 
@@ -432,9 +427,10 @@ public sealed partial class MainForm : Form
                             : currentExecutionIndex + 1;
 
                         SetReplaceRuntimeStatus($"{RuntimeWorkerPrefix}正在处理 ({order}/{executionItems.Count}): {item.FileName}");
-                        var progress = new Progress<ReplaceProgress>(value => UpdateReplaceItemProgress(value, item, updateListProgressOnly: plan.DegreeOfParallelism > 1));
+                        _logService.Info("REPLACE_FILE_START", $"开始替换: {item.FileName}", BuildReplaceFileStartDetail(item, order, executionItems.Count));
+                        var progress = new Progress<FileProcessProgress>(value => UpdateReplaceItemProgress(value, item, updateListProgressOnly: plan.DegreeOfParallelism > 1));
                         var result = await Task.Run(
-                            () => _fileProcessorService.ProcessFile(
+                            () => _documentProcessingService.ProcessFile(
                                 item,
                                 executionRuleFile,
                                 MakeOutputPath(item),
@@ -456,17 +452,25 @@ public sealed partial class MainForm : Form
                             completedCount++;
                             _replaceTotalProgress.Value = Math.Min(completedCount, _replaceTotalProgress.Maximum);
 
-                            if (result.Success) successCount++;
-                            else if (item.Status == ProcessingStatus.Stopped || result.Message.Contains("停止", StringComparison.Ordinal))
+                            if (result.Success)
+                            {
+                                successCount++;
+                                _logService.Success("REPLACE_FILE_DONE", $"替换完成: {item.FileName}", BuildReplaceFileDoneDetail(item, result, order, executionItems.Count));
+                            }
+                            else if (item.Status == ProcessingStatus.Stopped || result.Message.Contains("停止"))
                             {
                                 item.Status = ProcessingStatus.Stopped;
                                 stoppedCount++;
-                                RefreshReplaceItemRow(item, forceRuntimeRefresh: true);
+                                RefreshReplaceItemRow(item, forceRefresh: true);
                             }
-                            else failedCount++;
+                            else
+                            {
+                                failedCount++;
+                                _logService.Error("REPLACE_FILE_FAIL", $"替换失败: {item.FileName}，{result.Message}", BuildReplaceFileFailDetail(item, result.Exception ?? new InvalidOperationException(result.Message), order, executionItems.Count));
+                            }
 
-                            FlushControl(_gridReplace, force: true);
-                            FlushReplaceRuntimeUi(force: true);
+                            FlushControl(_gridReplace, forceRefresh: true);
+                            FlushReplaceRuntimeUi(forceRefresh: true);
                         }))
                         {
                             return;
@@ -484,8 +488,8 @@ public sealed partial class MainForm : Form
                     item.Status == ProcessingStatus.Queued));
                 completedCount = Math.Min(selectedItems.Count, successCount + failedCount + stoppedCount);
                 _replaceTotalProgress.Value = Math.Min(completedCount, _replaceTotalProgress.Maximum);
-                FlushControl(_gridReplace, force: true);
-                FlushReplaceRuntimeUi(force: true);
+                FlushControl(_gridReplace, forceRefresh: true);
+                FlushReplaceRuntimeUi(forceRefresh: true);
             }
         }
         finally
@@ -539,11 +543,11 @@ public sealed partial class MainForm : Form
         foreach (var skipped in plan.SkippedItems)
         {
             skipped.Item.Status = ProcessingStatus.Skipped;
-            RefreshRestoreItemRow(skipped.Item, forceRuntimeRefresh: true);
+            RefreshRestoreItemRow(skipped.Item, forceRefresh: true);
             failedCount++;
             completedCount++;
             _restoreTotalProgress.Value = Math.Min(completedCount, _restoreTotalProgress.Maximum);
-            FlushRestoreRuntimeUi(force: true);
+            FlushRestoreRuntimeUi(forceRefresh: true);
             _logService.Warning("RESTORE_BATCH_SKIP", skipped.Message, $"源文件: {skipped.Item.SourcePath}{Environment.NewLine}冲突路径: {skipped.ConflictingPath}");
         }
 
@@ -583,9 +587,10 @@ public sealed partial class MainForm : Form
                             : currentExecutionIndex + 1;
 
                         SetRestoreRuntimeStatus($"{RuntimeWorkerPrefix}正在处理 ({order}/{executionItems.Count}): {item.FileName}");
-                        var progress = new Progress<ReplaceProgress>(value => UpdateRestoreItemProgress(value, item, updateListProgressOnly: plan.DegreeOfParallelism > 1));
+                        _logService.Info("RESTORE_FILE_START", $"开始恢复: {item.FileName}", BuildRestoreFileStartDetail(item, order, executionItems.Count));
+                        var progress = new Progress<FileProcessProgress>(value => UpdateRestoreItemProgress(value, item, updateListProgressOnly: plan.DegreeOfParallelism > 1));
                         var result = await Task.Run(
-                            () => _fileProcessorService.ProcessFile(item, new RuleFile(), MakeOutputPath(item), OperationType.Restore, progress, _restoreExecutionCancellation.Token),
+                            () => _documentProcessingService.ProcessFile(item, new RuleFile(), MakeOutputPath(item), OperationType.Restore, progress, _restoreExecutionCancellation.Token),
                             _restoreExecutionCancellation.Token);
 
                         if (!BeginInvokeIfWindowReady(() =>
@@ -599,17 +604,25 @@ public sealed partial class MainForm : Form
                             completedCount++;
                             _restoreTotalProgress.Value = Math.Min(completedCount, _restoreTotalProgress.Maximum);
 
-                            if (result.Success) successCount++;
-                            else if (item.Status == ProcessingStatus.Stopped || result.Message.Contains("停止", StringComparison.Ordinal))
+                            if (result.Success)
+                            {
+                                successCount++;
+                                _logService.Success("RESTORE_FILE_DONE", $"恢复完成: {item.FileName}", BuildRestoreFileDoneDetail(item, result, order, executionItems.Count));
+                            }
+                            else if (item.Status == ProcessingStatus.Stopped || result.Message.Contains("停止"))
                             {
                                 item.Status = ProcessingStatus.Stopped;
                                 stoppedCount++;
-                                RefreshRestoreItemRow(item, forceRuntimeRefresh: true);
+                                RefreshRestoreItemRow(item, forceRefresh: true);
                             }
-                            else failedCount++;
+                            else
+                            {
+                                failedCount++;
+                                _logService.Error("RESTORE_FILE_FAIL", $"恢复失败: {item.FileName}，{result.Message}", BuildRestoreFileFailDetail(item, result.Exception ?? new InvalidOperationException(result.Message), order, executionItems.Count));
+                            }
 
-                            FlushControl(_gridRestore, force: true);
-                            FlushRestoreRuntimeUi(force: true);
+                            FlushControl(_gridRestore, forceRefresh: true);
+                            FlushRestoreRuntimeUi(forceRefresh: true);
                         }))
                         {
                             return;
@@ -627,8 +640,8 @@ public sealed partial class MainForm : Form
                     item.Status == ProcessingStatus.Queued));
                 completedCount = Math.Min(selectedItems.Count, successCount + failedCount + stoppedCount);
                 _restoreTotalProgress.Value = Math.Min(completedCount, _restoreTotalProgress.Maximum);
-                FlushControl(_gridRestore, force: true);
-                FlushRestoreRuntimeUi(force: true);
+                FlushControl(_gridRestore, forceRefresh: true);
+                FlushRestoreRuntimeUi(forceRefresh: true);
             }
         }
         finally
