@@ -287,36 +287,29 @@ public sealed partial class MainForm : Form
 
     private void UpdateReplaceItemProgress(FileProcessProgress value, FileScanItem item, bool updateListProgressOnly)
     {
-        LogProcessProgressWarning("REPLACE_WARN", value);
-        item.TextOperationCount = value.TextOperationCount;
-        item.ImageOperationCount = value.ImageOperationCount;
-        if (item.Status == ProcessingStatus.Queued)
-        {
-            item.Status = ProcessingStatus.Processing;
-        }
-
-        if (!_replaceProgressThrottle.ShouldApply(value.Percent >= 100))
-        {
-            return;
-        }
-
-        RefreshReplaceItemRow(item);
-        if (!updateListProgressOnly)
-        {
-            var currentHits = value.TextOperationCount + value.ImageOperationCount;
-            UpdateReplaceStatus(
-                Math.Min(_replaceTotalProgress.Value + 1, _replaceTotalProgress.Maximum),
-                _replaceTotalProgress.Maximum,
-                value.CurrentRule,
-                currentHits,
-                SumFinishedHits(_replaceItems, item) + currentHits,
-                value.Percent);
-        }
+        UpdateItemProgress(value, item, updateListProgressOnly, "REPLACE_WARN", _replaceProgressThrottle, _replaceItems, _replaceTotalProgress, RefreshReplaceItemRow, UpdateReplaceStatus);
     }
 
     private void UpdateRestoreItemProgress(FileProcessProgress value, FileScanItem item, bool updateListProgressOnly)
     {
-        LogProcessProgressWarning("RESTORE_WARN", value);
+        UpdateItemProgress(value, item, updateListProgressOnly, "RESTORE_WARN", _restoreProgressThrottle, _restoreItems, _restoreTotalProgress, RefreshRestoreItemRow, UpdateRestoreStatus);
+    }
+
+    /// <summary>
+    /// The row's counts and status at every report; the file bar and the runtime label, throttled, unless only the list follows.
+    /// </summary>
+    private void UpdateItemProgress(
+        FileProcessProgress value,
+        FileScanItem item,
+        bool updateListProgressOnly,
+        string warningEventCode,
+        RuntimeProgressThrottle throttle,
+        IEnumerable<FileScanItem> items,
+        ProgressBar totalProgress,
+        Action<FileScanItem?, bool> refreshRow,
+        Action<int, int, string, int, int, int, bool> updateStatus)
+    {
+        LogProcessProgressWarning(warningEventCode, value);
         item.TextOperationCount = value.TextOperationCount;
         item.ImageOperationCount = value.ImageOperationCount;
         if (item.Status == ProcessingStatus.Queued)
@@ -324,22 +317,23 @@ public sealed partial class MainForm : Form
             item.Status = ProcessingStatus.Processing;
         }
 
-        if (!_restoreProgressThrottle.ShouldApply(value.Percent >= 100))
+        if (!throttle.ShouldApply(value.Percent >= 100))
         {
             return;
         }
 
-        RefreshRestoreItemRow(item);
+        refreshRow(item, false);
         if (!updateListProgressOnly)
         {
             var currentHits = value.TextOperationCount + value.ImageOperationCount;
-            UpdateRestoreStatus(
-                Math.Min(_restoreTotalProgress.Value + 1, _restoreTotalProgress.Maximum),
-                _restoreTotalProgress.Maximum,
+            updateStatus(
+                Math.Min(totalProgress.Value + 1, totalProgress.Maximum),
+                totalProgress.Maximum,
                 value.CurrentRule,
                 currentHits,
-                SumFinishedHits(_restoreItems, item) + currentHits,
-                value.Percent);
+                SumFinishedHits(items, item) + currentHits,
+                value.Percent,
+                false);
         }
     }
 
