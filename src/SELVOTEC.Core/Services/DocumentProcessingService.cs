@@ -20,7 +20,14 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
     private const string PackagePassphrase = "SELVOTEC.DiffPackage.v1";
     private static readonly byte[] EncryptedHeader = Encoding.ASCII.GetBytes("SELVOTEC-AES1");
     private static readonly object SofficeLock = new();
-    private static readonly ImageFormat[] ReplaceableImageFormats = [ImageFormat.Png, ImageFormat.Jpeg, ImageFormat.Gif, ImageFormat.Bmp, ImageFormat.Tiff];
+    private static readonly Dictionary<string, ImageFormat> ReplaceableImageFormats = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["image/png"] = ImageFormat.Png,
+        ["image/jpeg"] = ImageFormat.Jpeg,
+        ["image/gif"] = ImageFormat.Gif,
+        ["image/bmp"] = ImageFormat.Bmp,
+        ["image/tiff"] = ImageFormat.Tiff
+    };
     private readonly RuleService _ruleService;
     private readonly ConfigurationService _configurationService;
 
@@ -125,11 +132,22 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                 foreach (var imagePart in GetImageParts(document))
                 {
                     var original = ReadAllBytes(imagePart);
-                    var replacement = CreateReplacementImage(original, random);
-                    if (replacement is not null)
+                    if (ReplaceableImageFormats.TryGetValue(imagePart.ContentType, out var format))
                     {
-                        imagePart.FeedData(new MemoryStream(replacement));
+                        imagePart.FeedData(new MemoryStream(CreateReplacementImage(original, format, random)));
                         package.ImageChanges.Add(new ImageChange { Part = imagePart.Uri.ToString(), Data = original });
+                    }
+                    else
+                    {
+                        progress?.Report(new FileProcessProgress
+                        {
+                            FilePath = item.SourcePath,
+                            Percent = 90,
+                            TextOperationCount = package.TextChanges.Count,
+                            ImageOperationCount = package.ImageChanges.Count,
+                            Message = $"图片 {imagePart.Uri} 的格式（{imagePart.ContentType}）不支持替换，已保留原图。",
+                            IsWarning = true
+                        });
                     }
                 }
             }
@@ -377,17 +395,11 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
     }
 
     /// <summary>
-    /// A generated picture of the same size and format, or null where the format cannot be written.
+    /// A generated picture of the same size, in the given format.
     /// </summary>
-    private static byte[]? CreateReplacementImage(byte[] original, Random random)
+    private static byte[] CreateReplacementImage(byte[] original, ImageFormat format, Random random)
     {
         using var image = Image.FromStream(new MemoryStream(original));
-        var format = ReplaceableImageFormats.FirstOrDefault(candidate => candidate.Guid == image.RawFormat.Guid);
-        if (format is null)
-        {
-            return null;
-        }
-
         using var bitmap = new Bitmap(image.Width, image.Height);
         using (var graphics = Graphics.FromImage(bitmap))
         {
