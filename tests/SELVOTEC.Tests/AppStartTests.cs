@@ -79,6 +79,36 @@ public sealed class AppStartTests
         Assert.Contains(workspace.Dialogs.Messages, message => message.StartsWith("日志异常"));
     }
 
+    [Fact]
+    public void TheContextMenusTickDeleteAndToggleRowsAndClearTheLog()
+    {
+        using var workspace = new TestWorkspace();
+        UiThread.Run(() =>
+        {
+            var form = workspace.CreateForm();
+            Assert.Equal(["复制全部", "清空"], form.LogContextMenuItemsForTest);
+            Assert.Equal(["勾选选中行", "取消勾选选中行", "删除选中行"], form.RestoreContextMenuItemsForTest);
+            Assert.Equal(["启用选中规则", "禁用选中规则", "删除选中规则"], form.RuleContextMenuItemsForTest);
+
+            form.LoadReplaceItemsForTest([new FileScanItem { SourcePath = "/a.docx" }, new FileScanItem { SourcePath = "/b.docx" }]);
+            form.SetReplaceItemSelectionForTest([0], false);
+            form.DeleteReplaceItemsForTest([1]);
+            Assert.Equal([("/a.docx", false)], form.ReplaceItemsForTest.Select(item => (item.SourcePath, item.IsSelected)));
+            Assert.False(form.IsAutoExtractEnabledForTest);
+
+            form.LoadRulesForTest([new RuleDefinition { Id = "R1" }, new RuleDefinition { Id = "R2" }]);
+            form.SetRuleEnabledForTest([0], false);
+            form.DeleteRulesForTest([1]);
+            Assert.Equal([("R1", false)], form.RulesForTest.Select(rule => (rule.Id, rule.IsEnabled)));
+
+            form.AppendLogTextForTest("日志");
+            form.ClearLogsForTest();
+            Assert.Equal(string.Empty, form.LogTextForTest);
+            form.Close();
+            return Task.CompletedTask;
+        });
+    }
+
     private static IEnumerable<Control> AllControls(Control control)
     {
         return new[] { control }.Concat(control.Controls.OfType<Control>().SelectMany(AllControls));
