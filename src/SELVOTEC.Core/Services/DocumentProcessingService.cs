@@ -102,7 +102,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                 for (var ruleIndex = 0; ruleIndex < rules.Count; ruleIndex++)
                 {
                     var texts = GetTexts(paragraph);
-                    var text = string.Concat(texts.Select(element => element.Text));
+                    var text = JoinText(texts);
                     var matches = _ruleService.FindMatches(rules[ruleIndex], text, hitCounts[ruleIndex] + 1);
                     var shift = 0;
                     foreach (var (matchIndex, length, replacement) in matches)
@@ -187,7 +187,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
             {
                 var change = package.TextChanges[changeIndex];
                 var texts = paragraphs.TryGetValue((change.Part, change.Paragraph), out var paragraph) ? GetTexts(paragraph) : [];
-                var text = string.Concat(texts.Select(element => element.Text));
+                var text = JoinText(texts);
                 if (change.Offset + change.Replacement.Length > text.Length
                     || string.CompareOrdinal(text, change.Offset, change.Replacement, 0, change.Replacement.Length) != 0)
                 {
@@ -241,7 +241,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         {
             var docxPath = IsDoc(path) ? ConvertWithSoffice(path, "docx", workDirectory) : path;
             using var document = WordprocessingDocument.Open(docxPath, false);
-            return string.Join("\n", GetParagraphs(document).Select(entry => string.Concat(GetTexts(entry.Paragraph).Select(element => element.Text))));
+            return string.Join("\n", GetParagraphs(document).Select(entry => JoinText(GetTexts(entry.Paragraph))));
         }
         finally
         {
@@ -257,8 +257,9 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
     /// </summary>
     private static void EditDocument(string sourcePath, string outputPath, string workDirectory, Action<WordprocessingDocument> edit)
     {
-        var workingPath = IsDoc(sourcePath) ? ConvertWithSoffice(sourcePath, "docx", Path.Combine(workDirectory, "in")) : outputPath;
-        if (!IsDoc(sourcePath))
+        var isDoc = IsDoc(sourcePath);
+        var workingPath = isDoc ? ConvertWithSoffice(sourcePath, "docx", Path.Combine(workDirectory, "in")) : outputPath;
+        if (!isDoc)
         {
             File.Copy(sourcePath, outputPath, true);
         }
@@ -268,7 +269,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
             edit(document);
         }
 
-        if (IsDoc(sourcePath))
+        if (isDoc)
         {
             File.Copy(ConvertWithSoffice(workingPath, "doc", Path.Combine(workDirectory, "out")), outputPath, true);
         }
@@ -341,6 +342,11 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
     private static List<Text> GetTexts(Paragraph paragraph)
     {
         return paragraph.Descendants<Text>().Where(text => text.Ancestors<Paragraph>().First() == paragraph).ToList();
+    }
+
+    private static string JoinText(IEnumerable<Text> texts)
+    {
+        return string.Concat(texts.Select(element => element.Text));
     }
 
     /// <summary>
