@@ -11,9 +11,6 @@ using Color = System.Drawing.Color;
 
 namespace SELVOTEC.Tests;
 
-/// <summary>
-/// One window thread with a message loop for every test that builds a MainForm.
-/// </summary>
 internal static class UiThread
 {
     private static readonly Lazy<SynchronizationContext> Context = new(() =>
@@ -83,9 +80,6 @@ internal sealed class TestDialogService : IUserDialogService
     }
 }
 
-/// <summary>
-/// A temporary folder with the program's config.json and logs/, and the services as Program.Main joins them.
-/// </summary>
 internal sealed class TestWorkspace : IDisposable
 {
     public TestWorkspace()
@@ -140,9 +134,6 @@ internal static class TestDocuments
         + "<pic:nvPicPr><pic:cNvPr id=\"0\" name=\"image.png\"/><pic:cNvPicPr/></pic:nvPicPr><pic:blipFill><a:blip r:embed=\"{0}\"/><a:stretch><a:fillRect/></a:stretch></pic:blipFill>"
         + "<pic:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"381000\" cy=\"190500\"/></a:xfrm><a:prstGeom prst=\"rect\"/></pic:spPr></pic:pic></a:graphicData></a:graphic></wp:inline></w:drawing>";
 
-    /// <summary>
-    /// A document whose body paragraph is split over two runs, with a table, a header and, optionally, a picture.
-    /// </summary>
     public static void CreateDocx(string path, string bodyText, string tableText, string headerText, bool withPicture)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -100,9 +100,6 @@ public sealed partial class MainForm : Form
         _settingsTab.Controls.Add(_settingsRuleListSplitContainer);
     }
 
-    /// <summary>
-    /// Gives the rule list three fifths of the settings tab, once; afterwards the user's splitter position stays.
-    /// </summary>
     private void ApplySettingsRuleListInitialWidth(SplitContainer splitContainer)
     {
         var available = splitContainer.ClientSize.Width - splitContainer.SplitterWidth;
@@ -295,9 +292,6 @@ public sealed partial class MainForm : Form
         UpdateItemProgress(value, item, updateListProgressOnly, "RESTORE_WARN", _restoreProgressThrottle, _restoreItems, _restoreTotalProgress, RefreshRestoreItemRow, UpdateRestoreStatus);
     }
 
-    /// <summary>
-    /// The row's counts and status at every report; the file bar and the runtime label, throttled, unless only the list follows.
-    /// </summary>
     private void UpdateItemProgress(
         FileProcessProgress value,
         FileScanItem item,

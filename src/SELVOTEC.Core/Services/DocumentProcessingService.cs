@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Color = System.Drawing.Color;
 using System.Security.Cryptography;
 using System.Text;
 using DocumentFormat.OpenXml;
@@ -11,6 +10,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Newtonsoft.Json;
 using SELVOTEC.Core.Models;
 using SELVOTEC.Core.Utilities;
+using Color = System.Drawing.Color;
 
 namespace SELVOTEC.Core.Services;
 
@@ -252,9 +252,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         }
     }
 
-    /// <summary>
-    /// Copies the source to the output and edits it; a .doc goes through LibreOffice to .docx and back.
-    /// </summary>
     private static void EditDocument(string sourcePath, string outputPath, string workDirectory, Action<WordprocessingDocument> edit)
     {
         var isDoc = IsDoc(sourcePath);
@@ -336,9 +333,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
             .ToList();
     }
 
-    /// <summary>
-    /// The text elements of the paragraph's own runs, not those of paragraphs nested in it.
-    /// </summary>
     private static List<Text> GetTexts(Paragraph paragraph)
     {
         return paragraph.Descendants<Text>().Where(text => text.Ancestors<Paragraph>().First() == paragraph).ToList();
@@ -349,9 +343,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         return string.Concat(texts.Select(element => element.Text));
     }
 
-    /// <summary>
-    /// Replaces [offset, offset + length) of the runs' joined text: the new text goes into the run where the span starts.
-    /// </summary>
     private static void EditText(List<Text> texts, int offset, int length, string replacement)
     {
         var start = 0;
@@ -400,9 +391,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         return buffer.ToArray();
     }
 
-    /// <summary>
-    /// A generated picture of the same size, in the given format.
-    /// </summary>
     private static byte[] CreateReplacementImage(byte[] original, ImageFormat format, Random random)
     {
         using var image = Image.FromStream(new MemoryStream(original));
@@ -463,9 +451,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         return decryptor.TransformFinalBlock(encrypted, cipherStart, encrypted.Length - cipherStart);
     }
 
-    /// <summary>
-    /// A 24-bit BMP whose pixel rows carry the package: a 4-byte length, then the bytes.
-    /// </summary>
     private static byte[] WrapInBitmap(byte[] payload)
     {
         var data = BitConverter.GetBytes(payload.Length).Concat(payload).ToArray();

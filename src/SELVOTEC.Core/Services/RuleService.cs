@@ -144,10 +144,6 @@ public sealed class RuleService
             && (rule.Target == target || rule.Target == RuleTarget.Both);
     }
 
-    /// <summary>
-    /// The one matching routine: non-overlapping hits of the rule in the text, left to right,
-    /// each with its replacement; a template's {n} counts on from firstHitNumber.
-    /// </summary>
     public List<(int Index, int Length, string Replacement)> FindMatches(RuleDefinition rule, string text, int firstHitNumber)
     {
         var pattern = rule.MatchMode == RuleMatchMode.Regex ? rule.SearchText : Regex.Escape(rule.SearchText);
