@@ -14,6 +14,7 @@ public sealed class ReplaceRestoreTests
         Rules =
         [
             new RuleDefinition { Id = "C1", MatchMode = RuleMatchMode.Template, SearchText = "甲公司", ReplacementText = "某公司{n}" },
+            new RuleDefinition { Id = "C2", SearchText = "乙方", ReplacementText = "丙方" },
             new RuleDefinition { Id = "F1", Target = RuleTarget.FileName, SearchText = "甲公司", ReplacementText = "X" }
         ]
     };
@@ -34,7 +35,7 @@ public sealed class ReplaceRestoreTests
             await form.RefreshReplaceScanForTestAsync(source, replaced);
             Assert.True(form.IsStartReplaceEnabledForTest);
             await form.ExecuteReplaceBatchForTestAsync(form.ReplaceItemsForTest, Rules, source, null, false, 7);
-            Assert.Contains("替换完成。成功 2，失败 0，停止 0，累计命中 5。", workspace.Dialogs.Messages.Last());
+            Assert.Contains("替换完成。成功 2，失败 0，停止 0，累计命中 6。", workspace.Dialogs.Messages.Last());
             Assert.Contains("REPLACE_FILE_DONE", form.LogTextForTest);
 
             foreach (var format in new[] { ".diff", ".bmp" })
@@ -50,7 +51,7 @@ public sealed class ReplaceRestoreTests
 
         var output = Path.Combine(replaced, "合同-X.docx");
         Assert.True(File.Exists(output + ".diff") && File.Exists(output + ".bmp") && File.Exists(Path.Combine(replaced, "sub", "b.docx")));
-        Assert.Equal("某公司1与乙方签订合同\n某公司2盖章\n\n某公司3页眉", TestDocuments.ReadText(output));
+        Assert.Equal("某公司1与丙方签订合同\n某公司2盖章\n\n某公司3页眉", TestDocuments.ReadText(output));
         Assert.NotEqual(TestDocuments.ReadFirstImage(Path.Combine(source, "合同-甲公司.docx")), TestDocuments.ReadFirstImage(output));
         foreach (var restored in new[] { "restored.diff", "restored.bmp" })
         {
@@ -60,6 +61,7 @@ public sealed class ReplaceRestoreTests
             }
 
             Assert.Equal(TestDocuments.ReadFirstImage(Path.Combine(source, "合同-甲公司.docx")), TestDocuments.ReadFirstImage(workspace.PathOf(restored, "合同-甲公司.docx")));
+            Assert.Equal([("甲公司与乙", false), ("方签订合同", true)], TestDocuments.ReadFirstRuns(workspace.PathOf(restored, "合同-甲公司.docx")));
         }
     }
 

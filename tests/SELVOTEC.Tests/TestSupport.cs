@@ -158,6 +158,12 @@ internal static class TestDocuments
 
     public static string ReadText(string path) => DocumentProcessingService.ReadDocumentText(path);
 
+    public static List<(string Text, bool Bold)> ReadFirstRuns(string path)
+    {
+        using var document = WordprocessingDocument.Open(path, false);
+        return document.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().First().Elements<Run>().Select(run => (run.InnerText, run.RunProperties?.Bold is not null)).ToList();
+    }
+
     public static byte[] ReadFirstImage(string path)
     {
         using var document = WordprocessingDocument.Open(path, false);

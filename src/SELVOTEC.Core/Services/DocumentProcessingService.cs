@@ -107,7 +107,6 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                     var shift = 0;
                     foreach (var (matchIndex, length, replacement) in matches)
                     {
-                        EditText(texts, matchIndex + shift, length, replacement);
                         package.TextChanges.Add(new TextChange
                         {
                             Part = partUri,
@@ -115,7 +114,8 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                             Offset = matchIndex + shift,
                             Original = text.Substring(matchIndex, length),
                             Replacement = replacement,
-                            RuleId = rules[ruleIndex].Id
+                            RuleId = rules[ruleIndex].Id,
+                            Texts = EditText(texts, matchIndex + shift, length, replacement)
                         });
                         shift += replacement.Length - length;
                         currentRule = rules[ruleIndex].Name;
@@ -188,13 +188,20 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                 var change = package.TextChanges[changeIndex];
                 var texts = paragraphs.TryGetValue((change.Part, change.Paragraph), out var paragraph) ? GetTexts(paragraph) : [];
                 var text = JoinText(texts);
-                if (change.Offset + change.Replacement.Length > text.Length
-                    || string.CompareOrdinal(text, change.Offset, change.Replacement, 0, change.Replacement.Length) != 0)
+                if (change.Texts.All(value => value.Index < texts.Count && texts[value.Index].Text == value.After))
+                {
+                    change.Texts.ForEach(value => texts[value.Index].Text = value.Before);
+                }
+                else if (change.Offset + change.Replacement.Length <= text.Length
+                    && string.CompareOrdinal(text, change.Offset, change.Replacement, 0, change.Replacement.Length) == 0)
+                {
+                    EditText(texts, change.Offset, change.Replacement.Length, change.Original);
+                }
+                else
                 {
                     throw new InvalidDataException($"恢复校验失败: {change.Part} 第 {change.Paragraph + 1} 段的内容与差异文件不一致（规则 {change.RuleId}）。");
                 }
 
-                EditText(texts, change.Offset, change.Replacement.Length, change.Original);
                 Report(progress, item.SourcePath, (package.TextChanges.Count - changeIndex) * 90 / package.TextChanges.Count, change.RuleId, package.TextChanges.Count - changeIndex, 0);
             }
 
@@ -343,16 +350,18 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         return string.Concat(texts.Select(element => element.Text));
     }
 
-    private static void EditText(List<Text> texts, int offset, int length, string replacement)
+    private static List<TextValue> EditText(List<Text> texts, int offset, int length, string replacement)
     {
+        var edited = new List<TextValue>();
         var start = 0;
         var remaining = length;
         var inserted = false;
-        foreach (var text in texts)
+        for (var index = 0; index < texts.Count; index++)
         {
+            var text = texts[index];
             var value = text.Text;
             var end = start + value.Length;
-            if (!inserted && (offset < end || text == texts[texts.Count - 1]))
+            if (!inserted && (offset < end || index == texts.Count - 1))
             {
                 var local = offset - start;
                 var removed = Math.Min(remaining, value.Length - local);
@@ -360,6 +369,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                 text.Space = SpaceProcessingModeValues.Preserve;
                 remaining -= removed;
                 inserted = true;
+                edited.Add(new TextValue { Index = index, Before = value, After = text.Text });
             }
             else if (inserted && remaining > 0)
             {
@@ -367,10 +377,13 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
                 text.Text = value.Substring(removed);
                 text.Space = SpaceProcessingModeValues.Preserve;
                 remaining -= removed;
+                edited.Add(new TextValue { Index = index, Before = value, After = text.Text });
             }
 
             start = end;
         }
+
+        return edited;
     }
 
     private static IEnumerable<ImagePart> GetImageParts(WordprocessingDocument document)
@@ -523,6 +536,17 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         public string Replacement { get; set; } = string.Empty;
 
         public string RuleId { get; set; } = string.Empty;
+
+        public List<TextValue> Texts { get; set; } = [];
+    }
+
+    internal sealed class TextValue
+    {
+        public int Index { get; set; }
+
+        public string Before { get; set; } = string.Empty;
+
+        public string After { get; set; } = string.Empty;
     }
 
     internal sealed class ImageChange
