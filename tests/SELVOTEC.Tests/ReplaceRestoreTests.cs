@@ -27,6 +27,7 @@ public sealed class ReplaceRestoreTests
         var replaced = workspace.PathOf("replaced");
         TestDocuments.CreateDocx(Path.Combine(source, "合同-甲公司.docx"), "甲公司与乙方签订合同", "甲公司盖章", "甲公司页眉", true);
         TestDocuments.CreateDocx(Path.Combine(source, "sub", "b.docx"), "Secret text", "甲公司", "header", false);
+        File.WriteAllText(Path.Combine(source, "sub", "broken.docx"), "不是 Word 文档");
         workspace.ConfigurationService.Save(new AppConfig { Settings = { EnableImageReplacement = true } });
         UiThread.Run(async () =>
         {
@@ -35,7 +36,7 @@ public sealed class ReplaceRestoreTests
             await form.RefreshReplaceScanForTestAsync(source, replaced);
             Assert.True(form.IsStartReplaceEnabledForTest);
             await form.ExecuteReplaceBatchForTestAsync(form.ReplaceItemsForTest, Rules, source, null, false, 7);
-            Assert.Contains("替换完成。成功 2，失败 0，停止 0，累计命中 6。", workspace.Dialogs.Messages.Last());
+            Assert.Contains("替换完成。成功 2，失败 1，停止 0，累计命中 6。", workspace.Dialogs.Messages.Last());
             Assert.Contains("REPLACE_FILE_DONE", form.LogTextForTest);
 
             foreach (var format in new[] { ".diff", ".bmp" })
@@ -51,6 +52,7 @@ public sealed class ReplaceRestoreTests
 
         var output = Path.Combine(replaced, "合同-X.docx");
         Assert.True(File.Exists(output + ".diff") && File.Exists(output + ".bmp") && File.Exists(Path.Combine(replaced, "sub", "b.docx")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(replaced, "sub"), "broken.*"));
         Assert.Equal("某公司1与丙方签订合同\n某公司2盖章\n\n某公司3页眉", TestDocuments.ReadText(output));
         Assert.NotEqual(TestDocuments.ReadFirstImage(Path.Combine(source, "合同-甲公司.docx")), TestDocuments.ReadFirstImage(output));
         foreach (var restored in new[] { "restored.diff", "restored.bmp" })

@@ -55,11 +55,12 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
 
         item.Status = ProcessingStatus.Processing;
         var workDirectory = Path.Combine(Path.GetTempPath(), "selvotec-" + Guid.NewGuid().ToString("N"));
+        var written = new List<string>();
         try
         {
             var result = operation == OperationType.Replace
-                ? Replace(item, ruleFile, outputPath, workDirectory, progress, encryptDiff, fixedImageSeed)
-                : Restore(item, outputPath, workDirectory, progress);
+                ? Replace(item, ruleFile, outputPath, workDirectory, written, progress, encryptDiff, fixedImageSeed)
+                : Restore(item, outputPath, workDirectory, written, progress);
             result.Success = true;
             item.TextOperationCount = result.TextOperationCount;
             item.ImageOperationCount = result.ImageOperationCount;
@@ -70,6 +71,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         catch (Exception ex)
         {
             item.Status = ProcessingStatus.Failed;
+            written.ForEach(File.Delete);
             return new FileProcessResult { Message = ex.Message, Exception = ex };
         }
         finally
@@ -81,7 +83,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         }
     }
 
-    private FileProcessResult Replace(FileScanItem item, RuleFile ruleFile, string outputPath, string workDirectory, IProgress<FileProcessProgress>? progress, bool encryptDiff, int? fixedImageSeed)
+    private FileProcessResult Replace(FileScanItem item, RuleFile ruleFile, string outputPath, string workDirectory, List<string> written, IProgress<FileProcessProgress>? progress, bool encryptDiff, int? fixedImageSeed)
     {
         var package = new DiffPackage
         {
@@ -92,7 +94,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         var random = fixedImageSeed.HasValue ? new Random(fixedImageSeed.Value) : new Random();
         var rules = ruleFile.Rules.Where(rule => RuleService.AppliesTo(rule, RuleTarget.Content)).ToList();
         var hitCounts = new int[rules.Count];
-        EditDocument(item.SourcePath, outputPath, workDirectory, document =>
+        EditDocument(item.SourcePath, outputPath, workDirectory, written, document =>
         {
             var paragraphs = GetParagraphs(document);
             for (var paragraphIndex = 0; paragraphIndex < paragraphs.Count; paragraphIndex++)
@@ -162,7 +164,9 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
 
         var bmpPath = outputPath + ".bmp";
         File.WriteAllBytes(item.DiffPath, packageBytes);
+        written.Add(item.DiffPath);
         File.WriteAllBytes(bmpPath, WrapInBitmap(packageBytes));
+        written.Add(bmpPath);
         return new FileProcessResult
         {
             Message = "替换完成。",
@@ -172,7 +176,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         };
     }
 
-    private static FileProcessResult Restore(FileScanItem item, string outputPath, string workDirectory, IProgress<FileProcessProgress>? progress)
+    private static FileProcessResult Restore(FileScanItem item, string outputPath, string workDirectory, List<string> written, IProgress<FileProcessProgress>? progress)
     {
         var package = ReadPackage(item.DiffPath);
         if (HashUtility.ComputeFileSha256Base64(item.SourcePath) != package.OutputSha256)
@@ -180,7 +184,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
             throw new InvalidDataException("替换后的文件已被修改（SHA-256 与差异文件不一致），无法恢复。");
         }
 
-        EditDocument(item.SourcePath, outputPath, workDirectory, document =>
+        EditDocument(item.SourcePath, outputPath, workDirectory, written, document =>
         {
             var paragraphs = GetParagraphs(document).ToDictionary(entry => (entry.PartUri, entry.Index), entry => entry.Paragraph);
             for (var changeIndex = package.TextChanges.Count - 1; changeIndex >= 0; changeIndex--)
@@ -259,13 +263,15 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         }
     }
 
-    private static void EditDocument(string sourcePath, string outputPath, string workDirectory, Action<WordprocessingDocument> edit)
+    private static void EditDocument(string sourcePath, string outputPath, string workDirectory, List<string> written, Action<WordprocessingDocument> edit)
     {
         var isDoc = IsDoc(sourcePath);
         var workingPath = isDoc ? ConvertWithSoffice(sourcePath, "docx", Path.Combine(workDirectory, "in")) : outputPath;
         if (!isDoc)
         {
             File.Copy(sourcePath, outputPath, true);
+            File.SetAttributes(outputPath, File.GetAttributes(outputPath) & ~FileAttributes.ReadOnly);
+            written.Add(outputPath);
         }
 
         using (var document = WordprocessingDocument.Open(workingPath, true))
@@ -276,6 +282,7 @@ public sealed class DocumentProcessingService : IDocumentProcessingService
         if (isDoc)
         {
             File.Copy(ConvertWithSoffice(workingPath, "doc", Path.Combine(workDirectory, "out")), outputPath, true);
+            written.Add(outputPath);
         }
     }
 
