@@ -68,6 +68,28 @@ public sealed class ReplaceRestoreTests
     }
 
     [Fact]
+    public void StoppingBeforeAQueuedFileStartsCountsItAsStopped()
+    {
+        using var workspace = new TestWorkspace();
+        var logService = new LogService(workspace.PathOf("logs"));
+        UiThread.Run(async () =>
+        {
+            var form = workspace.CreateForm(logService);
+            logService.EntryWritten += (_, entry) =>
+            {
+                if (entry.EventCode == "REPLACE_FILE_START") form.RequestStopReplaceForTest();
+                if (entry.EventCode == "RESTORE_FILE_START") form.RequestStopRestoreForTest();
+            };
+            var item = new FileScanItem { SourcePath = workspace.PathOf("a.docx"), OutputPath = workspace.PathOf("out", "a.docx") };
+            await form.ExecuteReplaceBatchForTestAsync([item], Rules, workspace.Root, null, false, null);
+            Assert.Contains("替换完成。成功 0，失败 0，停止 1", workspace.Dialogs.Messages.Last());
+            await form.ExecuteRestoreBatchForTestAsync([item], workspace.Root, null);
+            Assert.Contains("恢复完成。成功 0，失败 0，停止 1", workspace.Dialogs.Messages.Last());
+            form.Close();
+        });
+    }
+
+    [Fact]
     public void AnEncryptedPackageIsReadBackFromItsBmpAndAnEditedOutputIsRefused()
     {
         using var workspace = new TestWorkspace();

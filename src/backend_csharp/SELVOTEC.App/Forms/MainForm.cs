@@ -438,8 +438,7 @@ public sealed partial class MainForm : Form
                                 progress,
                                 _replaceExecutionCancellation.Token,
                                 encryptDiff,
-                                fixedImageSeed),
-                            _replaceExecutionCancellation.Token);
+                                fixedImageSeed));
 
                         if (!BeginInvokeIfWindowReady(() =>
                         {
@@ -590,8 +589,7 @@ public sealed partial class MainForm : Form
                         _logService.Info("RESTORE_FILE_START", $"开始恢复: {item.FileName}", BuildRestoreFileStartDetail(item, order, executionItems.Count));
                         var progress = new Progress<FileProcessProgress>(value => UpdateRestoreItemProgress(value, item, updateListProgressOnly: plan.DegreeOfParallelism > 1));
                         var result = await Task.Run(
-                            () => _documentProcessingService.ProcessFile(item, new RuleFile(), MakeOutputPath(item), OperationType.Restore, progress, _restoreExecutionCancellation.Token),
-                            _restoreExecutionCancellation.Token);
+                            () => _documentProcessingService.ProcessFile(item, new RuleFile(), MakeOutputPath(item), OperationType.Restore, progress, _restoreExecutionCancellation.Token));
 
                         if (!BeginInvokeIfWindowReady(() =>
                         {
