@@ -53,13 +53,15 @@ public sealed partial class MainForm : Form
         {
             DataPropertyName = nameof(FileScanItem.TextOperationCount),
             HeaderText = isRestoreGrid ? "文本恢复次数" : "文本替换次数",
-            Width = 110
+            Width = 110,
+            ReadOnly = true
         });
         grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             DataPropertyName = nameof(FileScanItem.ImageOperationCount),
             HeaderText = isRestoreGrid ? "图片恢复次数" : "图片替换次数",
-            Width = 110
+            Width = 110,
+            ReadOnly = true
         });
         grid.Columns.Add(new DataGridViewTextBoxColumn
         {
@@ -114,7 +116,7 @@ public sealed partial class MainForm : Form
         {
             DataPropertyName = nameof(RuleDefinition.Target),
             HeaderText = "目标类型",
-            Width = RuntimeUiRefreshIntervalMilliseconds,
+            Width = 100,
             DataSource = Enum.GetValues(typeof(RuleTarget)),
             ValueType = typeof(RuleTarget)
         });

@@ -216,6 +216,11 @@ public sealed partial class MainForm : Form
     private void AddRule_Click(object? sender, EventArgs e)
     {
         var nextIndex = _rules.Count + 1;
+        while (_rules.Any(rule => rule.Id == "MR" + nextIndex.ToString("0000")))
+        {
+            nextIndex++;
+        }
+
         _rules.Add(new RuleDefinition
         {
             Id = "MR" + nextIndex.ToString("0000"),
