@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
                 _autoExtractCancellation.Token);
 
             _replaceFileProgress.Style = ProgressBarStyle.Continuous;
-            _replaceFileProgress.Value = RuntimeUiRefreshIntervalMilliseconds;
+            _replaceFileProgress.Value = 100;
 
             foreach (var warning in result.Warnings)
             {

@@ -135,7 +135,7 @@ public sealed partial class MainForm : Form
 
     private void UpdateReplaceStatus(int currentFile, int totalFiles, string currentRule, int currentFileHits, int totalHits, int filePercent, bool forceRefresh = false)
     {
-        _replaceFileProgress.Value = Math.Max(0, Math.Min(filePercent, RuntimeUiRefreshIntervalMilliseconds));
+        _replaceFileProgress.Value = Math.Max(0, Math.Min(filePercent, 100));
         _lblReplaceRuntime.Text = string.Format(
             "当前文件 {0}/{1} | 当前规则 {2} | 当前文件命中 {3} | 累计命中 {4}",
             currentFile,
@@ -157,13 +157,13 @@ public sealed partial class MainForm : Form
             "-",
             0,
             totalHits,
-            normalizedTotal > 0 && normalizedCompleted >= normalizedTotal ? RuntimeUiRefreshIntervalMilliseconds : 0,
+            normalizedTotal > 0 && normalizedCompleted >= normalizedTotal ? 100 : 0,
             true);
     }
 
     private void UpdateRestoreStatus(int currentFile, int totalFiles, string currentRule, int currentFileHits, int totalHits, int filePercent, bool forceRefresh = false)
     {
-        _restoreFileProgress.Value = Math.Max(0, Math.Min(filePercent, RuntimeUiRefreshIntervalMilliseconds));
+        _restoreFileProgress.Value = Math.Max(0, Math.Min(filePercent, 100));
         _lblRestoreRuntime.Text = string.Format(
             "当前文件 {0}/{1} | 当前规则 {2} | 当前文件命中 {3} | 累计命中 {4}",
             currentFile,
@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
             "-",
             0,
             totalHits,
-            normalizedTotal > 0 && normalizedCompleted >= normalizedTotal ? RuntimeUiRefreshIntervalMilliseconds : 0,
+            normalizedTotal > 0 && normalizedCompleted >= normalizedTotal ? 100 : 0,
             true);
     }
 
@@ -588,7 +588,7 @@ public sealed partial class MainForm : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         layout.Controls.Add(new Label { Text = labelText, Anchor = AnchorStyles.Left, AutoSize = true }, 0, 0);
         progressBar.Dock = DockStyle.Fill;
-        progressBar.Maximum = RuntimeUiRefreshIntervalMilliseconds;
+        progressBar.Maximum = 100;
         layout.Controls.Add(progressBar, 1, 0);
         return layout;
     }
