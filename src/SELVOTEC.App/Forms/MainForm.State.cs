@@ -329,8 +329,7 @@ public sealed partial class MainForm : Form
 
     private async Task BrowseFolderIntoTextBoxAsync(TextBox textBox, Func<Task>? refreshAsync)
     {
-        string selectedPath;
-        if (!Presentation.ModernFolderPicker.TrySelectFolder(this, textBox.Text, out selectedPath))
+        if (!Presentation.ModernFolderPicker.TrySelectFolder(this, textBox.Text, out string selectedPath))
         {
             return;
         }
@@ -545,9 +544,8 @@ public sealed partial class MainForm : Form
         return grid.SelectedRows
             .Cast<DataGridViewRow>()
             .OrderBy(row => row.Index)
-            .Select(row => row.DataBoundItem as T)
-            .Where(item => item != null)
-            .Cast<T>()
+            .Select(row => row.DataBoundItem)
+            .OfType<T>()
             .ToList();
     }
 
